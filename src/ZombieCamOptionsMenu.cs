@@ -192,28 +192,28 @@ namespace ZombieCam
         }
         /// <summary>
         /// Binds the tile entity through a TileEntity property with any setter, private included,
-        /// whose type accepts the trigger. If there is none, it tries a TileEntity or tileEntity
+        /// whose type accepts it. If there is none, it tries a TileEntity or tileEntity
         /// field at the same level before moving to the base type. It returns false when nothing
         /// matches, and Open then stops before opening the window.
         /// </summary>
-        private static bool SetTileEntity(object controller, TileEntityPoweredTrigger triggerTileEntity)
+        internal static bool SetTileEntity(object controller, TileEntityPowered tileEntity)
         {
-            if (controller == null || triggerTileEntity == null)
+            if (controller == null || tileEntity == null)
                 return false;
             for (Type type = controller.GetType(); type != null; type = type.BaseType)
             {
                 PropertyInfo property = type.GetProperty("TileEntity", BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (property != null && property.PropertyType.IsAssignableFrom(triggerTileEntity.GetType()))
+                if (property != null && property.PropertyType.IsAssignableFrom(tileEntity.GetType()))
                 {
                     MethodInfo setter = property.GetSetMethod(true);
-                    if (setter != null) { setter.Invoke(controller, new object[] { triggerTileEntity }); return true; }
+                    if (setter != null) { setter.Invoke(controller, new object[] { tileEntity }); return true; }
                 }
                 string[] fieldNames = new string[] { "TileEntity", "tileEntity" };
                 for (int n = 0; n < fieldNames.Length; n++)
                 {
                     FieldInfo field = type.GetField(fieldNames[n], BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (field != null && field.FieldType.IsAssignableFrom(triggerTileEntity.GetType()))
-                    { field.SetValue(controller, triggerTileEntity); return true; }
+                    if (field != null && field.FieldType.IsAssignableFrom(tileEntity.GetType()))
+                    { field.SetValue(controller, tileEntity); return true; }
                 }
             }
             return false;
