@@ -56,7 +56,9 @@ namespace ZombieCam.Tests
             while (!File.Exists(Path.Combine(ModFolder, "ModInfo.xml")))
                 ModFolder = Path.GetDirectoryName(ModFolder.TrimEnd(Path.DirectorySeparatorChar));
             GameIO.DeviceLocalUserGameDataDir = DataFolder;
-            new ZombieCamMod().InitMod(new Mod());
+            Type modApi = typeof(ZombieCamMod).Assembly.GetTypes().First(type => typeof(IModApi).IsAssignableFrom(type));
+            ((IModApi)Activator.CreateInstance(modApi)).InitMod(new Mod());
+            SettingsAtStart = File.ReadAllText(SettingsFile);
             Localization.LoadFile(Path.Combine(ModFolder, "Config", "Localization.txt"));
             Blocks = Block.LoadBlocks(Path.Combine(ModFolder, "Config", "blocks.xml"));
             // The game's own no-signal material, loaded with its assets.
@@ -69,15 +71,21 @@ namespace ZombieCam.Tests
         }
 
         /// <summary>
-        /// Loads another copy of the mod, as a fresh start of the game would, and calls its
-        /// IModApi class with the game data folder given.
+        /// settings.xml as the start left it, before any test changed a setting.
         /// </summary>
-        public static Assembly StartFreshCopy(string dataFolder)
+        public static readonly string SettingsAtStart;
+
+        /// <summary>
+        /// Loads another copy of the mod and loads its settings from the game data folder given,
+        /// as a fresh start does. Its patches are not applied again: Harmony tells two copies of
+        /// one assembly apart by module id only, so a second copy's patches would stand in for
+        /// the first's.
+        /// </summary>
+        public static Assembly LoadSettingsInFreshCopy(string dataFolder)
         {
             GameIO.DeviceLocalUserGameDataDir = dataFolder;
             Assembly copy = new AssemblyLoadContext("fresh" + Guid.NewGuid()).LoadFromAssemblyPath(typeof(ZombieCamMod).Assembly.Location);
-            Type modApi = copy.GetTypes().First(type => typeof(IModApi).IsAssignableFrom(type));
-            ((IModApi)Activator.CreateInstance(modApi)).InitMod(new Mod());
+            copy.GetType("ZombieCam.ZombieCamResolutionSettings").GetMethod("InitializeClient").Invoke(null, null);
             GameIO.DeviceLocalUserGameDataDir = DataFolder;
             return copy;
         }
