@@ -35,7 +35,6 @@ public class DynamicProperties
 
 public struct BlockValue
 {
-    public int type;
 }
 
 public class BlockEntityData

@@ -71,7 +71,6 @@ public class XUiView
 
 public class XUiController
 {
-    public XUiController Parent;
     public readonly List<XUiController> Children = new List<XUiController>();
     public XUiView ViewComponent = new XUiView();
 
@@ -207,7 +206,6 @@ public static class XUiFromXml
     {
         XUiController controller = CreateController((string)element.Attribute("controller"));
         controller.ViewComponent.ID = (string)element.Attribute("id") ?? (string)element.Attribute("name");
-        controller.Parent = parent;
         parent.Children.Add(controller);
         foreach (XElement child in element.Elements())
             Build(child, controller);

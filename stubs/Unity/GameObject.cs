@@ -123,13 +123,8 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        private Transform parentTransform;
 
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value); }
-        }
+        public Transform parent { get; private set; }
 
         public void SetParent(Transform newParent)
         {
@@ -138,9 +133,9 @@ namespace UnityEngine
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            if (!ReferenceEquals(parentTransform, null))
-                parentTransform.children.Remove(this);
-            parentTransform = newParent;
+            if (!ReferenceEquals(parent, null))
+                parent.children.Remove(this);
+            parent = newParent;
             if (!ReferenceEquals(newParent, null))
                 newParent.children.Add(this);
         }

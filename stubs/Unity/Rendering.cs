@@ -1,8 +1,8 @@
 /*
- * Stand-in for Unity's rendering types. Nothing is drawn: a Material keeps the properties,
- * keywords and texture scale/offset that are set on it, a Shader knows which properties it has,
- * and a texture has a size and an updateCount that grows each time a camera renders into it or
- * Graphics.Blit copies into it. Shader.Find knows Unity's built-in shaders that the mod asks for;
+ * Stand-in for Unity's rendering types. Nothing is drawn: a Material keeps the properties and
+ * texture scale/offset that are set on it, a Shader knows which properties it has, and a texture
+ * has a size and an updateCount that grows each time a camera renders into it or Graphics.Blit
+ * copies into it. Shader.Find knows Unity's built-in shaders that the mod asks for;
  * the host creates the game's own shaders with new Shader(name, properties).
  */
 using System.Collections.Generic;
@@ -46,7 +46,6 @@ namespace UnityEngine
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly Dictionary<string, Vector2> scales = new Dictionary<string, Vector2>();
         private readonly Dictionary<string, Vector2> offsets = new Dictionary<string, Vector2>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -61,7 +60,6 @@ namespace UnityEngine
             values = new Dictionary<string, object>(source.values);
             scales = new Dictionary<string, Vector2>(source.scales);
             offsets = new Dictionary<string, Vector2>(source.offsets);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         public Shader shader { get; set; }
@@ -112,12 +110,6 @@ namespace UnityEngine
             values[propertyName] = value;
         }
 
-        public float GetFloat(string propertyName)
-        {
-            object value;
-            return values.TryGetValue(propertyName, out value) && value is float ? (float)value : 0f;
-        }
-
         public void SetFloat(string propertyName, float value)
         {
             values[propertyName] = value;
@@ -145,19 +137,11 @@ namespace UnityEngine
             offsets[propertyName] = value;
         }
 
-        public void EnableKeyword(string keyword)
-        {
-            keywords.Add(keyword);
-        }
-
+        /// <summary>
+        /// A keyword only changes how a shader draws, and nothing is drawn here.
+        /// </summary>
         public void DisableKeyword(string keyword)
         {
-            keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return keywords.Contains(keyword);
         }
     }
 
@@ -195,10 +179,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
         }
-
-        public int depth { get; }
     }
 
     public static class Graphics

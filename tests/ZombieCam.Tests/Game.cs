@@ -119,6 +119,17 @@ namespace ZombieCam.Tests
             return screen;
         }
 
+        /// <summary>
+        /// A screen at (0, 1, 0) wired below a new motion sensor at (0, 2, 0).
+        /// </summary>
+        public static Screen PlaceBelowSensor(World world, out TileEntityPoweredTrigger sensor, string blockName = "zombiecamTV", GameObject model = null)
+        {
+            sensor = PlaceSensor(world, new Vector3i(0, 2, 0));
+            Screen screen = PlaceScreen(world, new Vector3i(0, 1, 0), blockName, model);
+            Wire(sensor, screen.TileEntity);
+            return screen;
+        }
+
         public static GameObject TvModel(string rootName)
         {
             GameObject root = new GameObject(rootName);

@@ -13,9 +13,8 @@ namespace ZombieCam.Tests
         public void SensorOptions_OpenBoundToTheSensorWithoutPreview_AndCloseWithoutUnlocking()
         {
             World world = Game.NewWorld();
-            TileEntityPoweredTrigger sensor = Game.PlaceSensor(world, new Vector3i(0, 2, 0));
-            Screen screen = Game.PlaceScreen(world, new Vector3i(0, 1, 0));
-            Game.Wire(sensor, screen.TileEntity);
+            TileEntityPoweredTrigger sensor;
+            Screen screen = Game.PlaceBelowSensor(world, out sensor);
             EntityPlayerLocal player = Game.NewPlayer();
             GUIWindowManager windows = player.PlayerUI.windowManager;
 

@@ -96,9 +96,8 @@ namespace ZombieCam.Tests
         public void FeedCamera_RendersOnlyWhileRequested_AndANewWorldStartsANewSession()
         {
             World world = Game.NewWorld();
-            TileEntityPoweredTrigger sensor = Game.PlaceSensor(world, new Vector3i(0, 2, 0));
-            Screen screen = Game.PlaceScreen(world, new Vector3i(0, 1, 0));
-            Game.Wire(sensor, screen.TileEntity);
+            TileEntityPoweredTrigger sensor;
+            Screen screen = Game.PlaceBelowSensor(world, out sensor);
             screen.TileEntity.IsPowered = true;
             Game.Step(1f);
             Camera camera = sensor.BlockTransform.GetComponentInChildren<Camera>(true);
@@ -146,12 +145,11 @@ namespace ZombieCam.Tests
         public void LaptopScreen_DimsItsMainLightForTheFeed_AndRestoresItOnRemoval()
         {
             World world = Game.NewWorld();
-            TileEntityPoweredTrigger sensor = Game.PlaceSensor(world, new Vector3i(0, 2, 0));
             GameObject model = Game.TvModel("laptop_open");
             UpdateLightOnAllMaterials materialLights = model.AddComponent<UpdateLightOnAllMaterials>();
             Light mainLight = model.transform.GetComponentInChildren<Light>(true);
-            Screen screen = Game.PlaceScreen(world, new Vector3i(0, 1, 0), "zombiecamLaptop", model);
-            Game.Wire(sensor, screen.TileEntity);
+            TileEntityPoweredTrigger sensor;
+            Screen screen = Game.PlaceBelowSensor(world, out sensor, "zombiecamLaptop", model);
             screen.TileEntity.IsPowered = true;
             Game.Step(1f);
             Assert.Equal(0.5f, mainLight.intensity);

@@ -76,9 +76,8 @@ namespace ZombieCam.Tests
         public void ProfileChoice_IsSavedAndGivesFeedScreensTexturesOfTheNewSize()
         {
             World world = Game.NewWorld();
-            TileEntityPoweredTrigger sensor = Game.PlaceSensor(world, new Vector3i(0, 2, 0));
-            Screen screen = Game.PlaceScreen(world, new Vector3i(0, 1, 0));
-            Game.Wire(sensor, screen.TileEntity);
+            TileEntityPoweredTrigger sensor;
+            Screen screen = Game.PlaceBelowSensor(world, out sensor);
             screen.TileEntity.IsPowered = true;
             Game.Step(1f);
             EntityPlayerLocal player = Game.NewPlayer();
@@ -102,9 +101,8 @@ namespace ZombieCam.Tests
         public void CrtSizeChoice_StepsThroughTheOfferedSizes_AndTheCrtScreenTakesIt()
         {
             World world = Game.NewWorld();
-            TileEntityPoweredTrigger sensor = Game.PlaceSensor(world, new Vector3i(0, 2, 0));
-            Screen crt = Game.PlaceScreen(world, new Vector3i(0, 1, 0), "zombiecamCRT", Game.TvModel("tvcrt"));
-            Game.Wire(sensor, crt.TileEntity);
+            TileEntityPoweredTrigger sensor;
+            Screen crt = Game.PlaceBelowSensor(world, out sensor, "zombiecamCRT", Game.TvModel("tvcrt"));
             crt.TileEntity.IsPowered = true;
             Game.Step(1f);
             Assert.Equal(new[] { 384, 216 }, new[] { crt.Texture.width, crt.Texture.height });
