@@ -6,8 +6,6 @@
  * camera settings; when no linked device answers, the player is told whether the link is still
  * being resolved or there is none.
  */
-using UnityEngine;
-
 namespace ZombieCam
 {
     public class BlockZombieCamMonitor : BlockPowered
