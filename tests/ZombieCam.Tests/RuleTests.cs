@@ -42,7 +42,7 @@ namespace ZombieCam.Tests
             Assert.True(ZombieCamResolutionProfiles.TryParse("veryhigh", out profile));
             Assert.Equal(ZombieCamResolutionProfile.VeryHigh, profile);
             Assert.False(ZombieCamResolutionProfiles.TryParse(null, out profile));
-            Assert.Equal(1600, ZombieCamResolutionProfiles.Get(profile == ZombieCamResolutionProfile.Default ? ZombieCamResolutionProfile.VeryHigh : profile).Width);
+            Assert.Equal(ZombieCamResolutionProfile.Default, profile);
         }
 
         [Fact]
