@@ -84,7 +84,7 @@ namespace ZombieCam
         /// True while the last feed decision showed the picture. ApplyFeedState uses it to tell
         /// whether a switch to black is actually a change.
         /// </summary>
-        private bool sensorWasActive;
+        private bool deviceWasActive;
         /// <summary>
         /// Starts at zero, so the first Update after Initialize already qualifies for a cable
         /// check.
@@ -103,7 +103,7 @@ namespace ZombieCam
         /// link lookups, and in the names of the runtime materials.
         /// </summary>
         private Vector3i blockPosition;
-        private Vector3i connectedSensorPosition;
+        private Vector3i connectedDevicePosition;
         /// <summary>
         /// Compared by reference in RefreshResolvedConnection, so a replaced tile entity at the
         /// same position still counts as a new target.
@@ -130,7 +130,7 @@ namespace ZombieCam
         /// released or the feed is not requested.
         /// </summary>
         private Material runtimeScreenMaterial;
-        private Transform sensorCameraTransform;
+        private Transform deviceCameraTransform;
         /// <summary>
         /// Null means no lease is held. Every path that replaces or drops a lease calls
         /// ReleaseSharedFeed first, so at most one lease per monitor exists.
@@ -817,11 +817,11 @@ namespace ZombieCam
             // Example: the same sensor position but a new tile entity instance after the block was
             // replaced makes this true, even though position and type match.
             bool connectionTargetChanged = !hasCableConnection ||
-                                           !connectedSensorPosition.Equals(devicePosition) ||
+                                           !connectedDevicePosition.Equals(devicePosition) ||
                                            connectedDeviceType != deviceType ||
                                            !object.ReferenceEquals(connectedDeviceTileEntity, deviceTileEntity);
 
-            Transform cameraTransform = sensorCameraTransform;
+            Transform cameraTransform = deviceCameraTransform;
             AutoTurretController turretController = connectedTurretController;
 
             if (connectionTargetChanged || !connectedSourceAvailable || cameraTransform == null)
@@ -857,21 +857,21 @@ namespace ZombieCam
             // the lease.
             bool shouldResetShared = connectionTargetChanged ||
                                      !connectedSourceAvailable ||
-                                     sensorCameraTransform != cameraTransform;
+                                     deviceCameraTransform != cameraTransform;
             if (shouldResetShared)
             {
                 ReleaseSharedFeed();
-                sensorWasActive = false;
+                deviceWasActive = false;
                 turretFeedHoldUntil = 0f;
             }
 
             hasCableConnection = true;
             connectedSourceAvailable = true;
             connectedDeviceType = deviceType;
-            connectedSensorPosition = devicePosition;
+            connectedDevicePosition = devicePosition;
             connectedDeviceTileEntity = deviceTileEntity;
             connectedTurretController = turretController;
-            sensorCameraTransform = cameraTransform;
+            deviceCameraTransform = cameraTransform;
             // The result is not checked here. TryActivateSharedFeed calls this again and handles a
             // missing lease when the feed is actually needed.
             EnsureSharedFeedLease();
@@ -888,10 +888,11 @@ namespace ZombieCam
         {
             if (connectedDeviceType == ZombieCamConnectedDeviceType.MotionSensor)
             {
-                TileEntityPowered liveSensor = world != null
+                // The monitor is powered only while the motion sensor passes power through.
+                TileEntityPowered monitorTileEntity = world != null
                     ? world.GetTileEntity(blockPosition) as TileEntityPowered
                     : null;
-                return liveSensor != null && liveSensor.IsPowered;
+                return monitorTileEntity != null && monitorTileEntity.IsPowered;
             }
 
             return connectedTurretController != null &&
@@ -926,10 +927,10 @@ namespace ZombieCam
                 // The screen is switched only if it was showing the feed, a feed was still
                 // requested, or it is not already black. Repeated inactive checks then leave an
                 // already black screen alone.
-                bool shouldClearScreen = sensorWasActive ||
+                bool shouldClearScreen = deviceWasActive ||
                                          (sharedFeedLease != null && sharedFeedLease.IsFeedRequested) ||
                                          desiredScreenState != ScreenState.Black;
-                sensorWasActive = false;
+                deviceWasActive = false;
                 // Withdraws the feed request from the lease and clears the texture. The lease
                 // itself is kept for the next activation.
                 SetSharedFeedRequested(false);
@@ -940,7 +941,7 @@ namespace ZombieCam
                 return;
             }
 
-            sensorWasActive = true;
+            deviceWasActive = true;
             // The picture is only treated as active after the lease confirms the request and
             // returns a texture.
             if (!TryActivateSharedFeed(out RenderTexture sharedRenderTexture))
@@ -972,19 +973,19 @@ namespace ZombieCam
         {
             bool shouldRefreshScreen = hasCableConnection || connectedSourceAvailable ||
                                        connectedDeviceType != ZombieCamConnectedDeviceType.None ||
-                                       sensorCameraTransform != null || sharedFeedLease != null ||
+                                       deviceCameraTransform != null || sharedFeedLease != null ||
                                        desiredScreenState != ScreenState.NoSignal;
             ReleaseSharedFeed();
 
             hasCableConnection = false;
             connectedSourceAvailable = false;
-            sensorWasActive = false;
+            deviceWasActive = false;
             connectedDeviceType = ZombieCamConnectedDeviceType.None;
             turretFeedHoldUntil = 0f;
-            connectedSensorPosition = default(Vector3i);
+            connectedDevicePosition = default(Vector3i);
             connectedDeviceTileEntity = null;
             connectedTurretController = null;
-            sensorCameraTransform = null;
+            deviceCameraTransform = null;
 
             if (shouldRefreshScreen)
             {
@@ -1004,7 +1005,7 @@ namespace ZombieCam
         {
             bool shouldRefreshScreen = !hasCableConnection ||
                                        connectedSourceAvailable ||
-                                       !connectedSensorPosition.Equals(devicePosition) ||
+                                       !connectedDevicePosition.Equals(devicePosition) ||
                                        connectedDeviceType != deviceType ||
                                        !object.ReferenceEquals(connectedDeviceTileEntity, deviceTileEntity) ||
                                        sharedFeedLease != null ||
@@ -1014,13 +1015,13 @@ namespace ZombieCam
 
             hasCableConnection = true;
             connectedSourceAvailable = false;
-            sensorWasActive = false;
+            deviceWasActive = false;
             connectedDeviceType = deviceType;
             turretFeedHoldUntil = 0f;
-            connectedSensorPosition = devicePosition;
+            connectedDevicePosition = devicePosition;
             connectedDeviceTileEntity = deviceTileEntity;
             connectedTurretController = null;
-            sensorCameraTransform = null;
+            deviceCameraTransform = null;
 
             if (shouldRefreshScreen)
             {
@@ -1035,7 +1036,7 @@ namespace ZombieCam
             // A lease that is still valid for this world, position, type and camera is kept as is.
             // Any other lease is released before a new one is requested.
             if (sharedFeedLease != null &&
-                sharedFeedLease.IsValid(world, connectedSensorPosition, connectedDeviceType, sensorCameraTransform))
+                sharedFeedLease.IsValid(world, connectedDevicePosition, connectedDeviceType, deviceCameraTransform))
             {
                 return true;
             }
@@ -1058,9 +1059,9 @@ namespace ZombieCam
             // monitor's material. A null lease makes this method return false.
             sharedFeedLease = ZombieCamSharedFeedManager.Acquire(
                 world,
-                connectedSensorPosition,
+                connectedDevicePosition,
                 connectedDeviceType,
-                sensorCameraTransform,
+                deviceCameraTransform,
                 displayWidth,
                 displayHeight,
                 isCrtOutput,
@@ -1728,13 +1729,13 @@ namespace ZombieCam
             initialized = false;
             hasCableConnection = false;
             connectedSourceAvailable = false;
-            sensorWasActive = false;
+            deviceWasActive = false;
             connectedDeviceType = ZombieCamConnectedDeviceType.None;
             turretFeedHoldUntil = 0f;
             useDimmedLaptopBacklight = false;
             connectedDeviceTileEntity = null;
             connectedTurretController = null;
-            sensorCameraTransform = null;
+            deviceCameraTransform = null;
             ReleaseSharedFeed();
             if (mainLight != null)
             {
