@@ -45,10 +45,11 @@ namespace ZombieCam
     internal static class ZombieCamCrtResolutionProfiles
     {
         /// <summary>
-        /// Used by CreateFallback whenever a caller's fallback width or height is not positive.
+        /// Used by CreateFallback whenever a caller's fallback width or height is not positive, and
+        /// by ZombieCamResolutionSettings as the stored choice before one is loaded.
         /// </summary>
-        private const int DefaultWidth = 384;
-        private const int DefaultHeight = 216;
+        internal const int DefaultWidth = 384;
+        internal const int DefaultHeight = 216;
 
         /// <summary>
         /// Builds the offered CRT sizes from a delimited list, keeping first-seen order and
@@ -227,7 +228,8 @@ namespace ZombieCam
         /// read before initialization still gets a valid size.
         /// </summary>
         private static ZombieCamCrtResolutionDefinition currentCrtProfile =
-            new ZombieCamCrtResolutionDefinition(384, 216);
+            new ZombieCamCrtResolutionDefinition(ZombieCamCrtResolutionProfiles.DefaultWidth,
+                                                 ZombieCamCrtResolutionProfiles.DefaultHeight);
         /// <summary>
         /// Cached by TryResolveSettingsPath; while it is null, each Save tries to resolve it again.
         /// </summary>
@@ -265,7 +267,8 @@ namespace ZombieCam
             // Defaults are set first so the fields hold valid values even when the path lookup
             // below fails and the method returns early.
             currentProfile = ZombieCamResolutionProfile.Default;
-            currentCrtProfile = new ZombieCamCrtResolutionDefinition(384, 216);
+            currentCrtProfile = new ZombieCamCrtResolutionDefinition(ZombieCamCrtResolutionProfiles.DefaultWidth,
+                                                                     ZombieCamCrtResolutionProfiles.DefaultHeight);
 
             if (!TryResolveSettingsPath())
                 return;
@@ -276,7 +279,8 @@ namespace ZombieCam
             if (!TryLoadProfiles(out currentProfile, out currentCrtProfile, out crtProfileLoaded))
             {
                 currentProfile = ZombieCamResolutionProfile.Default;
-                currentCrtProfile = new ZombieCamCrtResolutionDefinition(384, 216);
+                currentCrtProfile = new ZombieCamCrtResolutionDefinition(ZombieCamCrtResolutionProfiles.DefaultWidth,
+                                                                         ZombieCamCrtResolutionProfiles.DefaultHeight);
                 Save();
                 return;
             }
@@ -353,7 +357,8 @@ namespace ZombieCam
         {
             // The outputs are preset to defaults so every false return still leaves usable values.
             profile = ZombieCamResolutionProfile.Default;
-            crtProfile = new ZombieCamCrtResolutionDefinition(384, 216);
+            crtProfile = new ZombieCamCrtResolutionDefinition(ZombieCamCrtResolutionProfiles.DefaultWidth,
+                                                              ZombieCamCrtResolutionProfiles.DefaultHeight);
             crtProfileLoaded = false;
 
             if (!File.Exists(settingsFilePath))
